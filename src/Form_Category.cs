@@ -197,6 +197,7 @@ namespace Bison
             this.CategoryDgv.Columns.AddRange(new DataGridViewColumn[]{Column_CategoryName, Column_CategoryNameNS});
             this.CategoryDgv.DataSource = cdt;
             this.CategoryDgv.AllowUserToAddRows = false;
+            this.CategoryDgv.AllowUserToDeleteRows = false;
             this.CategoryDgv.AutoSizeColumnsMode = DataGridViewAutoSizeColumnsMode.Fill;
             this.CategoryDgv.AllowUserToResizeRows = false;
 
@@ -222,8 +223,8 @@ namespace Bison
         // KeyDownイベントハンドラ
         private void CategoryDgv_KeyDown(object sender, KeyEventArgs e)
         {
-            // Marking the key handled stops the grid's own Delete handling; the deletion still
-            // goes through the confirmation prompt.
+            // The grid's own Delete handling is off (AllowUserToDeleteRows; Mono ignores Handled), so
+            // the deletion goes only through the confirmation prompt.
             if (e.KeyCode == Keys.Delete)
             {
                 e.Handled = true;
@@ -275,14 +276,14 @@ namespace Bison
                     this.DeleteBtn.Enabled = true;
                 }
 
-                DataRow[] rows = cdt.Select();
-                // Assumes position i in Select() matches grid row i in the sorted default view.
+                // Sorted as the default view, so position i in rows is grid row i.
+                DataRow[] rows = cdt.Select("", "CategoryName asc");
                 for (int i = 0; i < rows.Length; i++)
                 {
                     if (rows[i][1] == row["CategoryNameNS"])
                     {
                         this.CategoryDgv.FirstDisplayedCell = CategoryDgv.Rows[i].Cells[0];
-                        this.CategoryDgv[this.CategoryDgv.CurrentCell.ColumnIndex, i].Selected = true;
+                        this.CategoryDgv.CurrentCell = CategoryDgv.Rows[i].Cells[0];
                         break;
                     }
                 }
@@ -306,10 +307,13 @@ namespace Bison
             // Rebuilds the key from the displayed name; Find returns null if no row has that key.
             DataRow row = this.cdt.Rows.Find(drv.Cells[0].Value + END_CHAR);
             // Renaming changes the primary key; CheckGroupName above keeps it unique, otherwise
-            // the assignment would throw a ConstraintException.
+            // the assignment would throw a ConstraintException. The edit is ended only after all three
+            // values are set: under Mono the grid re-sorts on each change and refills the text box.
+            row.BeginEdit();
             row["CategoryName"] = this.CategoryTbx.Text;
             row["CategoryNameNS"] = this.CategoryTbx.Text + END_CHAR;
             row[Form_Main.TIME_STAMP] = DateTime.Now.ToString();
+            row.EndEdit();
             this.CategoryTbx.Clear();
         }
 
@@ -355,14 +359,14 @@ namespace Bison
 
             row.Delete();
 
-            if (cdt.Select("", "", DataViewRowState.Unchanged | DataViewRowState.Added).Count() <= 0)
+            if (cdt.Select("", "", DataViewRowState.CurrentRows).Count() <= 0)
             {
                 this.DeleteBtn.Enabled = false;
                 this.ChangeBtn.Enabled = false;
 
             }
-            else if (cdt.Select("", "", DataViewRowState.Unchanged | DataViewRowState.Added).Count() > 0 &&
-                cdt.Select("", "", DataViewRowState.Unchanged | DataViewRowState.Added).Count() <= REGIST_MAX)
+            else if (cdt.Select("", "", DataViewRowState.CurrentRows).Count() > 0 &&
+                cdt.Select("", "", DataViewRowState.CurrentRows).Count() <= REGIST_MAX)
             {
                 this.DeleteBtn.Enabled = true;
                 this.ChangeBtn.Enabled = true;
@@ -398,11 +402,14 @@ namespace Bison
             // selection change does not fill the text box.
             this.CategoryDgv.CurrentCell = null;
             this.cell_selected = true;
+            // Mono's binding makes the time stamp column again when the grid's handle is created.
+            this.CategoryDgv.Columns[2].Visible = false;
         }
 
         private void CategoryDgv_SelectionChanged(object sender, EventArgs e)
         {
-            if (this.cell_selected && this.CategoryDgv.CurrentCell != null)
+            // Mono moves the current cell onto a row with no value while it removes a deleted row.
+            if (this.cell_selected && this.CategoryDgv.CurrentCell != null && this.CategoryDgv.CurrentCell.Value != null)
             {
                 this.CategoryTbx.Text = this.CategoryDgv.CurrentCell.Value.ToString();
                 // カーソル位置が移動した際に、ボタンの状態も更新する
