@@ -276,8 +276,8 @@ namespace Bison
                     this.DeleteBtn.Enabled = true;
                 }
 
-                // Sorted as the default view, so position i in rows is grid row i.
-                DataRow[] rows = cdt.Select("", "CategoryName asc");
+                DataRow[] rows = cdt.Select();
+                // Assumes position i in Select() matches grid row i in the sorted default view.
                 for (int i = 0; i < rows.Length; i++)
                 {
                     if (rows[i][1] == row["CategoryNameNS"])
