@@ -270,7 +270,7 @@ namespace Bison
                 cdt.Rows.Add(row);
 
                 // 最大20個達したらボタンをdisableにする
-                if (cdt.Select("", "", DataViewRowState.Unchanged | DataViewRowState.Added).Count() >= REGIST_MAX)
+                if (cdt.Select("", "", DataViewRowState.CurrentRows).Count() >= REGIST_MAX)
                 {
                     this.RegistBtn.Enabled = false;
                     this.DeleteBtn.Enabled = true;
