@@ -254,8 +254,6 @@ namespace Bison
             // Empty text adds nothing, but the time stamps below are still refreshed.
             if (!this.CategoryTbx.Text.Equals(""))
             {
-                char[] c = CategoryTbx.Text.ToCharArray();
-                string str = new string(c);
                 if (!this.CheckGroupName(this.CategoryTbx.Text))
                 {
                     MsgBoxEx.Show(this, "同一グループ名が存在しています。\r\n別のグループ名を入力してください。", "グループ新規登録", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
@@ -264,8 +262,8 @@ namespace Bison
                 }
 
                 DataRow row = cdt.NewRow();
-                row["CategoryName"] = str;
-                row["CategoryNameNS"] = str + END_CHAR;
+                row["CategoryName"] = this.CategoryTbx.Text;
+                row["CategoryNameNS"] = this.CategoryTbx.Text + END_CHAR;
                 row[Form_Main.TIME_STAMP] = DateTime.Now.ToString();
                 cdt.Rows.Add(row);
 
@@ -442,11 +440,9 @@ namespace Bison
         public bool CheckGroupName(string name)
         {
             bool flag = false;
-            char[] c = name.ToCharArray();
-            string str = new string(c);
             // Single quotes are doubled so the name stays a string literal in the filter
             // expression.
-            string selectStr = "CategoryNameNS = '" + (str + this.END_CHAR).Replace("'", "''") + "'";
+            string selectStr = "CategoryNameNS = '" + (name + this.END_CHAR).Replace("'", "''") + "'";
 
             this.cdt.CaseSensitive = true;
 
