@@ -170,7 +170,6 @@ namespace Bison
             // Makes this dialog an owned form of the caller, so it stays above the owner and is
             // minimized and closed with it.
             owner.AddOwnedForm(this);
-            this.Owner = this.Owner;
 
             this.FormBorderStyle = FormBorderStyle.FixedSingle;
 
