@@ -277,7 +277,7 @@ namespace Bison
                 // Assumes position i in Select() matches grid row i in the sorted default view.
                 for (int i = 0; i < rows.Length; i++)
                 {
-                    if (rows[i][1] == row["CategoryNameNS"])
+                    if (rows[i]["CategoryNameNS"] == row["CategoryNameNS"])
                     {
                         this.CategoryDgv.FirstDisplayedCell = CategoryDgv.Rows[i].Cells[0];
                         this.CategoryDgv.CurrentCell = CategoryDgv.Rows[i].Cells[0];
